@@ -33,4 +33,10 @@ namespace GarteDor.Common
         }
     }
 
+    public enum InputKind : byte
+    {
+        MouseMove, LeftDown, LeftUp, RightDown, RightUp, // X, Y
+        Wheel,           // Aux = delta molette
+        KeyDown, KeyUp   // Aux = keycode
+    }
 }
