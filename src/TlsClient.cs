@@ -141,6 +141,9 @@ namespace GarteDor.Common
                     {
                         if (!chain[i].IssuerDN.Equivalent(chain[i + 1].SubjectDN, true))
                             throw new Exception("TLS: chaîne incohérente");
+                        // l'émetteur doit être une CA dont la longueur de chemin couvre les i intermédiaires sous elle
+                        if (chain[i + 1].GetBasicConstraints() < i)
+                            throw new Exception("TLS: émetteur non CA");
                         issuerKey = chain[i + 1].GetPublicKey();
                     }
                     else
