@@ -1,7 +1,3 @@
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using Microsoft.Win32;
-
 namespace GarteDor.Common
 {
     // Événement d'entrée transporté sur le canal DataChannel (input).

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -45,9 +46,9 @@ namespace GarteDor.Common
     // Énumère les IP IPv4 locales + port local d'écoute.
     public static class Candidates
     {
-        public static System.Collections.Generic.List<string> Build(int localPort, IPEndPoint publicEp)
+        public static List<string> Build(int localPort, IPEndPoint publicEp)
         {
-            var list = new System.Collections.Generic.List<string>();
+            var list = new List<string>();
             if (publicEp != null) list.Add(publicEp.Address + ":" + publicEp.Port); // public en tête
             try
             {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net.Sockets;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Tls;
@@ -15,7 +13,7 @@ namespace GarteDor.Common
     // (ISRG Root X1) avec chaîne + date + hostname.
     public sealed class TlsConn : IDisposable
     {
-        public System.Net.Sockets.TcpClient Tcp;
+        public TcpClient Tcp;
         public TlsClientProtocol Proto;
         public Stream Stream;
 
@@ -67,7 +65,7 @@ namespace GarteDor.Common
             public override IDictionary GetClientExtensions()
             {
                 IDictionary ext = base.GetClientExtensions() ?? new Hashtable();
-                var names = new System.Collections.ArrayList();
+                var names = new ArrayList();
                 names.Add(new ServerName(NameType.host_name, _host));
                 TlsExtensionsUtilities.AddServerNameExtension(ext, new ServerNameList(names));
                 return ext;
