@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Net.Sockets;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Tls;
 using Org.BouncyCastle.Security;
@@ -56,9 +57,9 @@ namespace GarteDor.Common
             public override int[] GetCipherSuites()
             {
                 return new int[] {
-                    49200, 49199, // ECDHE-GCM
-                    49192, 49191, // ECDHE-CBC-SHA256/384
-                    157, 156      // RSA GCM
+                    CipherSuite.TLS_ECDHE_RSA_WITH_AES_256_GCM_SHA384, CipherSuite.TLS_ECDHE_RSA_WITH_AES_128_GCM_SHA256,
+                    CipherSuite.TLS_ECDHE_RSA_WITH_AES_256_CBC_SHA384, CipherSuite.TLS_ECDHE_RSA_WITH_AES_128_CBC_SHA256,
+                    CipherSuite.TLS_RSA_WITH_AES_256_GCM_SHA384, CipherSuite.TLS_RSA_WITH_AES_128_GCM_SHA256
                 };
             }
 
@@ -167,7 +168,7 @@ namespace GarteDor.Common
                     foreach (IList entry in san)
                     {
                         if (entry == null || entry.Count < 2) continue;
-                        if (Convert.ToInt32(entry[0]) != 2) continue; // dNSName
+                        if (Convert.ToInt32(entry[0]) != GeneralName.DnsName) continue;
                         var d = entry[1] as string;
                         if (d != null && WildMatch(d.ToLowerInvariant(), host)) return true;
                     }
