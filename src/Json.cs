@@ -5,17 +5,17 @@ namespace GarteDor.Common
 {
     public static class Json
     {
-        private static readonly JavaScriptSerializer S = new JavaScriptSerializer() { MaxJsonLength = 16 * 1024 * 1024 };
+        private static readonly JavaScriptSerializer Serializer = new JavaScriptSerializer() { MaxJsonLength = 16 * 1024 * 1024 };
 
         public static string Stringify(object o)
         {
-            return S.Serialize(o);
+            return Serializer.Serialize(o);
         }
 
         public static Dictionary<string, object> Parse(string s)
         {
             if (string.IsNullOrEmpty(s)) return new Dictionary<string, object>();
-            var o = S.DeserializeObject(s) as Dictionary<string, object>;
+            var o = Serializer.DeserializeObject(s) as Dictionary<string, object>;
             return o ?? new Dictionary<string, object>();
         }
 
