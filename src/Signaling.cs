@@ -120,7 +120,7 @@ namespace GarteDor.Common
             int b;
             while ((b = s.ReadByte()) != -1)
             {
-                if (b == 10) { var arr = ms.ToArray(); int n = arr.Length; if (n > 0 && arr[n - 1] == 13) n--; return Encoding.UTF8.GetString(arr, 0, n); }
+                if (b == '\n') { var arr = ms.ToArray(); int n = arr.Length; if (n > 0 && arr[n - 1] == '\r') n--; return Encoding.UTF8.GetString(arr, 0, n); }
                 ms.WriteByte((byte)b);
             }
             if (ms.Length == 0) return null;
